@@ -51,6 +51,7 @@ public class FileImportWorker : BackgroundService
             }
 
             await importProcessor.ProcessImportDirectory(stoppingToken);
+            await scope.ServiceProvider.GetRequiredService<IFileCleaner>().CleanupAsync(_settingsProvider.Settings.CopyLocation, stoppingToken);
         }
         catch (OperationCanceledException)
         {

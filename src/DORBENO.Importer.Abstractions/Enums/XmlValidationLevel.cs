@@ -1,0 +1,7 @@
+namespace DORBENO.Importer.Abstractions.Enums;
+
+public enum XmlValidationLevel
+{
+    Required,
+    Strict
+}

@@ -1,0 +1,6 @@
+namespace DORBENO.Importer.Abstractions.Interfaces;
+
+public interface IFileImportProcessor
+{
+    Task ProcessImportDirectory(CancellationToken stoppingToken);
+}

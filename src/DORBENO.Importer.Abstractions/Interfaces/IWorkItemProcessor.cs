@@ -1,0 +1,8 @@
+using DORBENO.Core.DTO;
+
+namespace DORBENO.Importer.Abstractions.Interfaces;
+
+public interface IWorkItemProcessor
+{
+    void ProcessingFolderFiles(string processFolderPath, List<ProcessDto> processInfo, CancellationToken stoppingToken);
+}

@@ -91,6 +91,7 @@ public class FolderMover : IFolderMover
     {
         var relativePath = Path.GetRelativePath(_importDir, sourceFolderPath);
         var destinationPath = Path.Combine(targetBasePath, relativePath);
+        _fileHelper.EnsureDirectoryExists(Path.GetDirectoryName(destinationPath)!, "DestinationFolder");
         return _fileHelper.GetUniqueDestinationPath(destinationPath);
     }
 

@@ -50,8 +50,8 @@ public class FileImportWorker : BackgroundService
                 _logService.Information("Starting import cycle.");
             }
 
-            await importProcessor.ProcessImportDirectory(stoppingToken);
             await scope.ServiceProvider.GetRequiredService<IFileCleaner>().CleanupAsync(_settingsProvider.Settings.CopyLocation, stoppingToken);
+            await importProcessor.ProcessImportDirectory(stoppingToken);
         }
         catch (OperationCanceledException)
         {

@@ -40,8 +40,8 @@ public static class Program
             .CreateLogger();
 
         var services = builder.Services;
+        // Registers the logger as the classes' Serilog ILogger; the host's own log goes to it too.
         services.AddSerilog(logger);
-        services.AddSingleton<ILogger>(logger);
         services.AddSingleton<IGeneralImportSettingsProvider>(settingsProvider);
 
         services.AddSingleton<PlatformStandIn>();

@@ -101,13 +101,16 @@ public sealed class Importer
         }
     }
 
-    public List<CreateWorkItemRequest> WorkItems() =>
-        Directory.Exists(Path("outbox"))
-            ? Directory.GetFiles(Path("outbox")).Order()
-                .Select(f => JsonSerializer.Deserialize<WorkItemFile>(File.ReadAllText(f), Json)!)
-                .Select(w => w.UserName == "pdadmin" ? w.Request : throw new InvalidDataException(w.UserName))
-                .ToList()
-            : new();
+    /// <summary>The work items the platform stand-in was asked to create, each by the importer's user.</summary>
+    public List<CreateWorkItemRequest> WorkItems()
+    {
+        if (!Directory.Exists(Path("outbox")))
+            return new();
+        var workItems = Directory.GetFiles(Path("outbox")).Order()
+            .Select(f => JsonSerializer.Deserialize<WorkItemFile>(File.ReadAllText(f), Json)!).ToList();
+        Assert.All(workItems, w => Assert.Equal("pdadmin", w.UserName));
+        return workItems.Select(w => w.Request).ToList();
+    }
 
     public static PdfSharpCore.Pdf.PdfDocument OpenPdf(string base64) =>
         PdfSharpCore.Pdf.IO.PdfReader.Open(new MemoryStream(Convert.FromBase64String(base64)), PdfSharpCore.Pdf.IO.PdfDocumentOpenMode.Import);

@@ -27,6 +27,9 @@ public sealed class Importer
         Converters = { new JsonStringEnumConverter() }
     };
 
+    /// <summary>An import XML that names the Invoice cabinet and nothing else.</summary>
+    public const string DocumentXml = "<IMPORT><DOCUMENT><DOC_CABINET>Invoice</DOC_CABINET></DOCUMENT></IMPORT>";
+
     private readonly string _root = Directory.CreateDirectory(System.IO.Path.Combine(RunRoot, Guid.NewGuid().ToString("N")[..8])).FullName;
     private readonly int _logStart;
     private readonly IHost _host;

@@ -4,8 +4,6 @@ namespace DORBENO.Importer.Worker.Tests;
 
 public class OfficeConversionTests
 {
-    private const string Xml = "<IMPORT><DOCUMENT><DOC_CABINET>Invoice</DOC_CABINET></DOCUMENT></IMPORT>";
-
     [Theory]
     [InlineData("word.docx", "Quarterly report")]
     [InlineData("word.doc", "Quarterly report")]
@@ -17,7 +15,7 @@ public class OfficeConversionTests
     {
         var importer = new Importer();
         importer.CopySample(sample, "import/Invoices/" + sample);
-        importer.Write($"import/Invoices/{Path.GetFileNameWithoutExtension(sample)}.xml", Xml);
+        importer.Write($"import/Invoices/{Path.GetFileNameWithoutExtension(sample)}.xml", Importer.DocumentXml);
 
         await importer.RunCycleUntil(() => importer.Exists("archive/Invoices/" + sample));
 
@@ -32,11 +30,11 @@ public class OfficeConversionTests
     {
         var importer = new Importer();
         importer.WriteImage("import/Contracts/logo.png", 40, 40);
-        importer.Write("import/Contracts/logo.xml", Xml);
+        importer.Write("import/Contracts/logo.xml", Importer.DocumentXml);
         importer.Write("import/Contracts/broken.docx", "no word document");
-        importer.Write("import/Contracts/broken.xml", Xml);
+        importer.Write("import/Contracts/broken.xml", Importer.DocumentXml);
         importer.WritePdf("import/Contracts/contract.pdf");
-        importer.Write("import/Contracts/contract.xml", Xml);
+        importer.Write("import/Contracts/contract.xml", Importer.DocumentXml);
 
         await importer.RunCycleUntil(() => importer.Exists("archive/Contracts/contract.pdf") && importer.Exists("error/Contracts/broken.docx"));
 

@@ -4,8 +4,6 @@ namespace DORBENO.Importer.Worker.Tests;
 
 public class PdfTests
 {
-    private const string Xml = "<IMPORT><DOCUMENT><DOC_CABINET>Invoice</DOC_CABINET></DOCUMENT></IMPORT>";
-
     [Fact]
     public void PdfValidation_AcceptsAGoodPdf_AndRejectsMissingEmptyTooLargeProtectedAndNonPdfFiles()
     {
@@ -49,7 +47,7 @@ public class PdfTests
         importer.WriteImage("import/Invoices/photo.jpg", 200, 100);
         importer.WriteImage("import/Invoices/scan.jpeg", 96, 192);
         foreach (var name in new[] { "wide", "photo", "scan" })
-            importer.Write($"import/Invoices/{name}.xml", Xml);
+            importer.Write($"import/Invoices/{name}.xml", Importer.DocumentXml);
 
         await importer.RunCycleUntil(() => new[] { "wide.png", "photo.jpg", "scan.jpeg", "wide.xml", "photo.xml", "scan.xml" }
             .All(f => importer.Exists("archive/Invoices/" + f)));
@@ -70,7 +68,7 @@ public class PdfTests
         importer.WriteImage("import/Invoices/logo.gif", 40, 40);
         importer.WriteImage("import/Invoices/plan.bmp", 40, 40);
         foreach (var name in new[] { "frames", "logo", "plan" })
-            importer.Write($"import/Invoices/{name}.xml", Xml);
+            importer.Write($"import/Invoices/{name}.xml", Importer.DocumentXml);
 
         await importer.RunCycleUntil(() => new[] { "frames.tif", "logo.gif", "plan.bmp" }.All(f => importer.Exists("archive/Invoices/" + f)));
 

@@ -55,12 +55,11 @@ public enum PdfFontFamily
     Helvetica
 }
 
-[Flags]
+// The values are PdfSharpCore's XFontStyle ones.
 public enum PdfFontStyle
 {
     Regular = 0,
-    Bold = 1,
-    Italic = 2
+    Bold = 1
 }
 
 public abstract class PdfFont

@@ -12,8 +12,8 @@ using SixLabors.ImageSharp.PixelFormats;
 namespace DORBENO.Importer.Worker.Tests;
 
 /// <summary>
-/// The importer as Program composes it, over folders of its own. A started host is left to run: ProcessingFolderFiles
-/// goes on after a cycle (async void), so stopping the host or removing its folders could break it midway.
+/// The importer as Program composes it, over folders of its own. A started host is left to run: the import folder's own
+/// ProcessingFolderFiles goes on after a cycle (not awaited), so removing its folders could break it midway.
 /// Each test run starts by removing the folders of the run before.
 /// </summary>
 public sealed class Importer

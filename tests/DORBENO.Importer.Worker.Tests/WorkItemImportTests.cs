@@ -40,6 +40,22 @@ public class WorkItemImportTests
     }
 
     [Fact]
+    public async Task ProcessFolder_IsFullyImportedWhenItsCycleEnds()
+    {
+        var importer = new Importer("--GeneralImportSettings:PauseTimeMinutes=599");
+        for (var i = 0; i < 100; i++)
+        {
+            importer.WritePdf($"import/Invoices/p{i}.pdf");
+            importer.Write($"import/Invoices/p{i}.xml", InvoiceXml);
+        }
+
+        await importer.RunCycleUntil(() => importer.Log.Contains("Next run in 599 minutes"));
+
+        Assert.Equal(100, importer.WorkItems().Count);
+        Assert.Equal(200, Directory.GetFiles(importer.Path("archive/Invoices")).Length);
+    }
+
+    [Fact]
     public async Task PairWithABrokenPdfOrAMalformedXml_GoesToTheErrorFolder_WithoutWorkItem()
     {
         var importer = new Importer();
@@ -126,6 +142,29 @@ public class WorkItemImportTests
 
         Assert.True(importer.Exists("import/Invoices/WI-2/a.pdf"));
         Assert.Empty(importer.WorkItems());
+    }
+
+    [Fact]
+    public async Task WorkItemFolder_GoesToErrorWithItsFiles_WhenNoDocumentIsValid_OrTheWorkItemIsNotCreated()
+    {
+        var importer = new Importer();
+        importer.Write("import/Invoices/WI-4/done.txt", string.Empty);
+        importer.Write("import/Invoices/WI-4/a.pdf", "no pdf at all");
+
+        await importer.RunCycleUntil(() => !importer.Exists("import/Invoices/WI-4"));
+
+        Assert.True(importer.Exists("error/Invoices/WI-4/a.pdf"));
+
+        var refused = new Importer();
+        refused.Write("outbox", "the platform is down");
+        refused.Write("import/Invoices/WI-5/done.txt", string.Empty);
+        refused.WritePdf("import/Invoices/WI-5/a.pdf");
+
+        await refused.RunCycleUntil(() => !refused.Exists("import/Invoices/WI-5"));
+
+        Assert.False(refused.Exists("archive/Invoices/WI-5"));
+        Assert.True(refused.Exists("error/Invoices/WI-5/a.pdf"));
+        Assert.DoesNotContain("Failed to move file", refused.Log);
     }
 
     [Fact]

@@ -4,5 +4,5 @@ namespace DORBENO.Importer.Abstractions.Interfaces;
 
 public interface IWorkItemProcessor
 {
-    void ProcessingFolderFiles(string processFolderPath, List<ProcessDto> processInfo, CancellationToken stoppingToken);
+    Task ProcessingFolderFiles(string processFolderPath, List<ProcessDto> processInfo, CancellationToken stoppingToken);
 }

@@ -101,7 +101,7 @@ namespace DORBENO.Importer.Worker.Processors
             _backupLocation = settingsProvider.Settings.CopyLocation;
         }
 
-        public async void ProcessingFolderFiles(
+        public async Task ProcessingFolderFiles(
             string processFolderPath,
             List<ProcessDto> processInfo,
             CancellationToken stoppingToken)
@@ -139,7 +139,7 @@ namespace DORBENO.Importer.Worker.Processors
                 {
                     _logger.Information("Found {Count} groups of files in folder {ProcessFolderPath}", groupFiles.Count, processFolderPath);
                 }
-                CreateWorkItemAsync(groupFiles, processXmlData, processFolderPath, stoppingToken);
+                await CreateWorkItemAsync(groupFiles, processXmlData, processFolderPath, stoppingToken);
             }
             else
             {
@@ -195,7 +195,8 @@ namespace DORBENO.Importer.Worker.Processors
                 }
                 if (Directory.Exists(workItemFolder))
                 {
-                    Directory.Delete(workItemFolder, true);
+                    DeleteConvertedArtifacts(Directory.GetFiles(workItemFolder, "*", SearchOption.AllDirectories).ToList());
+                    _folderMover.MoveInvalidFolderToError(workItemFolder);
                 }
                 return;
             }
@@ -254,7 +255,7 @@ namespace DORBENO.Importer.Worker.Processors
         /// <param name="workItemXmlData">The XML data associated with the work item.</param>
         /// <param name="workItemFolder">The path to the work item folder.</param>
         /// <param name="stoppingToken">A token to signal cancellation of the operation.</param>
-        private async void CreateWorkItemAsync(Dictionary<string, List<string>> groupFiles, Dictionary<string, Dictionary<string, string>> workItemXmlData, string workItemFolder, CancellationToken stoppingToken)
+        private async Task CreateWorkItemAsync(Dictionary<string, List<string>> groupFiles, Dictionary<string, Dictionary<string, string>> workItemXmlData, string workItemFolder, CancellationToken stoppingToken)
         {
             foreach (var group in groupFiles)
             {
@@ -336,7 +337,10 @@ namespace DORBENO.Importer.Worker.Processors
                 ? workItemRequest.FolderFields 
                 : GetMappedFolderFields(workItemXmlData, selectedProcess.ProcessID).ToArray();
 
-            await TryCreateWorkItem(workItemRequest, workItemRequest.WorkItemName, workItemFolder);
+            if (!await TryCreateWorkItem(workItemRequest, workItemRequest.WorkItemName, workItemFolder))
+            {
+                throw new InvalidOperationException($"Failed to create work item for group {workItemFolder}");
+            }
         }
         /// <summary>
         /// Converts a file to a Base64 string representation.
@@ -800,7 +804,7 @@ namespace DORBENO.Importer.Worker.Processors
                 {
                     _logger.Error(ex, "Failed to create work item for group {GroupName} in folder {WorkItemFolder}", groupName, workItemFolder);
                 }
-                var pdfPath = workItemRequest.Documents.FirstOrDefault()?.DocumentName;
+                var pdfPath = workItemRequest.Documents.FirstOrDefault()?.DocumentName is { } documentName ? Path.Combine(workItemFolder, documentName) : null;
                 if (pdfPath is not null)
                 {
                     MoveFilesToError(new List<string> { pdfPath });

@@ -120,14 +120,14 @@ namespace DORBENO.Importer.Worker.Processors
                 processXmlData = _xmlParser.ParseAndUpdateXml(processXmlPath, processXmlData);
             }
 
-            var foridenPath = Path.Combine(processFolderPath, processOrWorkItemName + pdfExt);
-            if (File.Exists(foridenPath))
+            var forbiddenPath = Path.Combine(processFolderPath, processOrWorkItemName + pdfExt);
+            if (File.Exists(forbiddenPath))
             {
                 using (LogContext.PushProperty("LogContext", nameof(ProcessingFolderFiles)))
                 {
-                    _logger.Error("Found forbidden file with the same name as a process is: {ForbidenProcessName}", foridenPath);
+                    _logger.Error("Found forbidden file with the same name as a process is: {ForbidenProcessName}", forbiddenPath);
                 }
-                _fileMover.MoveFilesToError(new List<string> { foridenPath });
+                _fileMover.MoveFilesToError(new List<string> { forbiddenPath });
             }
 
             var process = await _processService.GetProcessByNameAndVersionAsync(processOrWorkItemName);
@@ -937,8 +937,8 @@ namespace DORBENO.Importer.Worker.Processors
 
                 if (string.IsNullOrWhiteSpace(documentTemplateName))
                 {
-                    var cabineData = await _documentCabinetService.GetCabinetDataAsync();
-                    documentTemplateName = cabineData.FirstOrDefault(c => c.Value == fallbackTemplateId).Key ?? "DefaultTemplate";
+                    var cabinetData = await _documentCabinetService.GetCabinetDataAsync();
+                    documentTemplateName = cabinetData.FirstOrDefault(c => c.Value == fallbackTemplateId).Key ?? "DefaultTemplate";
                     documentCabinetId = fallbackTemplateId ?? 1;
                 }
                 else
@@ -997,8 +997,8 @@ namespace DORBENO.Importer.Worker.Processors
             }
             else
             {
-                var cabineData = await _documentCabinetService.GetCabinetDataAsync();
-                documentTemplateName = cabineData.FirstOrDefault(c => c.Value == fallbackTemplateId).Key ?? "DefaultTemplate";
+                var cabinetData = await _documentCabinetService.GetCabinetDataAsync();
+                documentTemplateName = cabinetData.FirstOrDefault(c => c.Value == fallbackTemplateId).Key ?? "DefaultTemplate";
                 documentCabinetId = fallbackTemplateId ?? 1;
             }
 

@@ -49,7 +49,7 @@ public class FileMover : IFileMover
                      _fileHelper.EnsureDirectoryExists(destinationDir, "InvalidFiles");
 
                     // Ensure unique file name if already exists
-                    var uniqueDestPath = GetUnicFilePath(destinationFilePath);
+                    var uniqueDestPath = GetUniqueFilePath(destinationFilePath);
 
                     File.Move(source, uniqueDestPath);
                     _logService.Warning("Moved unsupported file {Source} to {Destination}", source, uniqueDestPath);
@@ -96,7 +96,7 @@ public class FileMover : IFileMover
                     try
                     {
                         var destFile = Path.Combine(destLocation, Path.GetFileName(file));
-                        destFile = GetUnicFilePath(destFile);
+                        destFile = GetUniqueFilePath(destFile);
                         File.Move(file, destFile);
                         _logService.Warning("Moved unsupported file {Source} to error folder: {Destination}", file, destFile);
                     }
@@ -138,7 +138,7 @@ public class FileMover : IFileMover
 
                 _fileHelper.EnsureDirectoryExists(destinationDirectory, "ProcessedFiles");
 
-                destinationFilePath = GetUnicFilePath(destinationFilePath);
+                destinationFilePath = GetUniqueFilePath(destinationFilePath);
                 File.Move(sourceFilePath, destinationFilePath);
 
                 _logService.Information("Moved processed file {SourceFilePath} to processed folder: {DestinationFilePath}", sourceFilePath, destinationFilePath);
@@ -150,7 +150,7 @@ public class FileMover : IFileMover
         }
     }
 
-    private string GetUnicFilePath(string destinationFilePath)
+    private string GetUniqueFilePath(string destinationFilePath)
     {
         if (!File.Exists(destinationFilePath))
             return destinationFilePath;

@@ -9,7 +9,7 @@ namespace DORBENO.Importer.Worker.Processors
         private readonly string _copyErrorLocation;
         private readonly string _backupLocation;
         private readonly IFileHelper _fileHelper;
-        private readonly IFileMover _fileValidation;
+        private readonly IFileMover _fileMover;
         private readonly IFolderMover _folderMover;
         private readonly IWorkItemProcessor _workItemProcessor;
         private readonly IProcessService _processService;
@@ -19,7 +19,7 @@ namespace DORBENO.Importer.Worker.Processors
         public FileImportProcessor(
             IGeneralImportSettingsProvider settingsProvider,
             IFileHelper fileHelper,
-            IFileMover fileValidation,
+            IFileMover fileMover,
             IFolderMover folderMover,
             IWorkItemProcessor workItemProcessor,
             IProcessService processService,
@@ -35,7 +35,7 @@ namespace DORBENO.Importer.Worker.Processors
             _maxDegreeOfParallelism = Math.Max(1, (int)Math.Ceiling(processorCount * (selectedCpuPercent / 100.0)));
 
             _fileHelper = fileHelper;
-            _fileValidation = fileValidation;
+            _fileMover = fileMover;
             _folderMover = folderMover;
             _workItemProcessor = workItemProcessor;
             _processService = processService;
@@ -74,7 +74,7 @@ namespace DORBENO.Importer.Worker.Processors
 
         private void ValidateFilesInRootDirectory()
         {
-            _fileValidation.MoveInvalidFilesToError(_importDir, SearchOption.TopDirectoryOnly);
+            _fileMover.MoveInvalidFilesToError(_importDir, SearchOption.TopDirectoryOnly);
         }
 
         private async Task ProcessProcessFoldersAsync(CancellationToken stoppingToken)
@@ -134,7 +134,7 @@ namespace DORBENO.Importer.Worker.Processors
 
         private void ValidateProcessFolderFiles(string processFolder)
         {
-            _fileValidation.MoveInvalidFilesToError(processFolder, SearchOption.TopDirectoryOnly);
+            _fileMover.MoveInvalidFilesToError(processFolder, SearchOption.TopDirectoryOnly);
         }
     }
 }

@@ -70,11 +70,7 @@ public class FileMover : IFileMover
         using (LogContext.PushProperty("LogContext", nameof(MoveFilesToError)))
         {
             var groupedFiles = sourceFilePaths
-                .GroupBy(file =>
-                {
-                    var relPath = Path.GetDirectoryName(Path.GetRelativePath(_importDirectory, file));
-                    return relPath;
-                });
+                .GroupBy(file => Path.GetDirectoryName(Path.GetRelativePath(_importDirectory, file)));
 
             foreach (var group in groupedFiles)
             {

@@ -537,14 +537,6 @@ namespace DORBENO.Importer.Worker.Processors
                 return new CreateWorkItemRequest();
             }
 
-            var processData = new ProcessDto
-            {
-                ProcessName = selectedProcess.ProcessName,
-                ProcessVersion = selectedProcess.ProcessVersion,
-                ProcessID = selectedProcess.ProcessID,
-                DefaultDocTemplate = selectedProcess.DefaultDocTemplate
-            };
-
             var (documentTemplateName, documentCabinetId, documentFields) = await BuildDocumentDataAsync(workItemXmlData, selectedProcess?.DefaultDocTemplate);
 
             string workItemName = null;
@@ -559,7 +551,7 @@ namespace DORBENO.Importer.Worker.Processors
             var workItemRequest = new CreateWorkItemRequest
             {
                 WorkItemName = workItemName,
-                ProcessId = processData.ProcessID,
+                ProcessId = selectedProcess.ProcessID,
                 Documents = new[]
                 {
                     new CreateDocumentRequest
@@ -943,8 +935,7 @@ namespace DORBENO.Importer.Worker.Processors
                 }
                 else
                 {
-                    var cabinetId = await _documentCabinetService.GetCabinetIdByNameAsync(documentTemplateName);
-                    documentCabinetId = cabinetId;
+                    documentCabinetId = await _documentCabinetService.GetCabinetIdByNameAsync(documentTemplateName);
                 }
 
                 if (_documentFields != null && _documentFields.TryGetValue(documentCabinetId, out var fieldList))
@@ -1099,8 +1090,7 @@ namespace DORBENO.Importer.Worker.Processors
                 var xmlIsValid = _xmlValidator.ValidateXml(initialXmlPath, XmlValidationLevel.Required.ToString());
                 if (xmlIsValid)
                 {
-                    var initialXmlData = _xmlParser.ParseAndUpdateXml(initialXmlPath, xmlData);
-                    xmlData = initialXmlData;
+                    xmlData = _xmlParser.ParseAndUpdateXml(initialXmlPath, xmlData);
                 }
                 files.Remove(initialXmlPath);
             }
@@ -1126,8 +1116,7 @@ namespace DORBENO.Importer.Worker.Processors
                         var xmlIsValid = _xmlValidator.ValidateXml(xmlPath, XmlValidationLevel.Required.ToString());
                         if (xmlIsValid)
                         {
-                            var parsedXmlData = _xmlParser.ParseAndUpdateXml(xmlPath, xmlData);
-                            xmlData = parsedXmlData;
+                            xmlData = _xmlParser.ParseAndUpdateXml(xmlPath, xmlData);
                         }
                     }
 

@@ -1057,7 +1057,7 @@ namespace DORBENO.Importer.Worker.Processors
                     var name = Path.GetFileName(f);
                     return
                         !name.Equals(done, StringComparison.OrdinalIgnoreCase) &&
-                        !name.Equals(processOrWorkItemName + ".xml", StringComparison.OrdinalIgnoreCase) &&
+                        !name.Equals(processOrWorkItemName + xmlExt, StringComparison.OrdinalIgnoreCase) &&
                         !name.EndsWith(marker, StringComparison.OrdinalIgnoreCase) &&
                         (filesToExclude == null || !filesToExclude.Contains(f, StringComparer.OrdinalIgnoreCase));
                 })

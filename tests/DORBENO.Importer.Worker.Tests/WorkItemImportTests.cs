@@ -164,7 +164,17 @@ public class WorkItemImportTests
 
         Assert.False(refused.Exists("archive/Invoices/WI-5"));
         Assert.True(refused.Exists("error/Invoices/WI-5/a.pdf"));
+        Assert.Single(Directory.GetDirectories(refused.Path("error/Invoices")));
         Assert.DoesNotContain("Failed to move file", refused.Log);
+
+        var refusedPair = new Importer();
+        refusedPair.Write("outbox", "the platform is down");
+        refusedPair.WriteImage("import/Invoices/scan.png", 40, 40);
+        refusedPair.Write("import/Invoices/scan.xml", Importer.DocumentXml);
+
+        await refusedPair.RunCycleUntil(() => refusedPair.Exists("error/Invoices/scan.png") && refusedPair.Exists("error/Invoices/scan.xml"));
+
+        Assert.False(refusedPair.Exists("error/Invoices/scan.pdf"));
     }
 
     [Fact]

@@ -743,7 +743,7 @@ namespace DORBENO.Importer.Worker.Processors
         }
         /// <summary>
         /// Attempts to create a work item using the provided request and files.
-        /// If the creation fails, the files are moved to an error folder.
+        /// If the creation fails, the caller moves the files to the error folder.
         /// </summary>
         /// <param name="workItemRequest"></param>
         /// <param name="groupName"></param>
@@ -770,13 +770,12 @@ namespace DORBENO.Importer.Worker.Processors
                 {
                     _logger.Error(ex, "Failed to create work item for group {GroupName} in folder {WorkItemFolder}", groupName, workItemFolder);
                 }
-                _fileMover.MoveFilesToError(new List<string> { pdfFilePath, xmlFilePath });
                 return false;
             }
         }
         /// <summary>
         /// Attempts to create a work item using the provided request and files.
-        /// If the creation fails, the files are moved to an error folder.
+        /// If the creation fails, the caller moves the files to the error folder.
         /// </summary>
         /// <param name="workItemRequest"></param>
         /// <param name="groupName"></param>
@@ -796,12 +795,6 @@ namespace DORBENO.Importer.Worker.Processors
                 {
                     _logger.Error(ex, "Failed to create work item for group {GroupName} in folder {WorkItemFolder}", groupName, workItemFolder);
                 }
-                var pdfPath = workItemRequest.Documents.FirstOrDefault()?.DocumentName is { } documentName ? Path.Combine(workItemFolder, documentName) : null;
-                if (pdfPath is not null)
-                {
-                    MoveFilesToError(new List<string> { pdfPath });
-                }
-
                 return false;
             }
         }

@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using DORBENO.Importer.Abstractions.Interfaces;
 
 namespace DORBENO.Importer.Worker.Tests;
 
@@ -18,6 +19,15 @@ public class ServiceTests
         var cycle = Regex.Match(importer.Log, @"([0-9a-f-]{36}) \w+: Starting import cycle\.");
         Assert.True(cycle.Success);
         Assert.Matches($"{cycle.Groups[1].Value} .*Processing of import directory", importer.Log);
+
+        var fileMover = importer.Get<IFileMover>();
+        for (var i = 0; i < 2; i++)
+        {
+            importer.Write("import/setup.exe", "binary");
+            fileMover.MoveInvalidFilesToError(importer.Path("import"));
+        }
+        Assert.False(importer.Exists("import/setup.exe"));
+        Assert.Equal(3, Directory.GetFiles(importer.Path("error"), "setup*.exe").Length);
     }
 
     [Fact]

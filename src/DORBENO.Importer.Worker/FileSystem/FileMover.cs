@@ -44,15 +44,22 @@ public class FileMover : IFileMover
 
                 foreach (var (source, rel) in unsupportedFiles)
                 {
-                    var destinationFilePath = Path.Combine(_copyErrorLocation, rel);
-                    var destinationDir = Path.GetDirectoryName(destinationFilePath);
-                     _fileHelper.EnsureDirectoryExists(destinationDir, "InvalidFiles");
+                    try
+                    {
+                        var destinationFilePath = Path.Combine(_copyErrorLocation, rel);
+                        var destinationDir = Path.GetDirectoryName(destinationFilePath);
+                         _fileHelper.EnsureDirectoryExists(destinationDir, "InvalidFiles");
 
-                    // Ensure unique file name if already exists
-                    var uniqueDestPath = GetUniqueFilePath(destinationFilePath);
+                        // Ensure unique file name if already exists
+                        var uniqueDestPath = GetUniqueFilePath(destinationFilePath);
 
-                    File.Move(source, uniqueDestPath);
-                    _logService.Warning("Moved unsupported file {Source} to {Destination}", source, uniqueDestPath);
+                        File.Move(source, uniqueDestPath);
+                        _logService.Warning("Moved unsupported file {Source} to {Destination}", source, uniqueDestPath);
+                    }
+                    catch (Exception ex)
+                    {
+                        _logService.Error(ex, "Failed to move file {SourceFilePath} to error folder.", source);
+                    }
                 }
             }
             catch (Exception ex)
@@ -156,7 +163,11 @@ public class FileMover : IFileMover
         var extension = Path.GetExtension(destinationFilePath);
         var timestamp = DateTime.UtcNow.ToString("yyyyMMddHHmmss");
 
-        return Path.Combine(directory, $"{fileName}_{timestamp}{extension}");
+        var uniquePath = Path.Combine(directory, $"{fileName}_{timestamp}{extension}");
+        for (var counter = 1; File.Exists(uniquePath); counter++)
+            uniquePath = Path.Combine(directory, $"{fileName}_{timestamp}_{counter}{extension}");
+
+        return uniquePath;
     }
 
     private List<(string File, string RelativePath)> GetUnsupportedFiles(string folderPath, SearchOption searchOption)

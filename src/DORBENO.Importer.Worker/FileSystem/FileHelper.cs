@@ -41,7 +41,7 @@ public class FileHelper : IFileHelper
     public string GetUniqueDestinationPath(string basePath)
     {
         return Directory.Exists(basePath)
-            ? $"{basePath}_{GetTimestamp()}"
+            ? GetUniqueDestinationPath($"{basePath}_{GetTimestamp()}")
             : basePath;
     }
 

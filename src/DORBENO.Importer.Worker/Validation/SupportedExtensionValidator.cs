@@ -28,7 +28,7 @@ namespace DORBENO.Importer.Worker.Validation
                 return false;
 
             var normalizedExt = extension.TrimStart('.').ToLowerInvariant();
-            return Enum.TryParse<SupportedExtension>(normalizedExt, true, out _);
+            return Enum.GetNames<SupportedExtension>().Contains(normalizedExt, StringComparer.OrdinalIgnoreCase);
         }
     }
 }
